@@ -93,7 +93,8 @@ namespace VideoSplit
 				if ((starty - endy) != 0)
 				{
 					// The first crossing sets startIndex and the start time, and the second ends
-					// the loop. lapFrac is subtracted from both, so it cancels in the lap time.
+					// the loop. virtualGate sets lapFrac to the seconds from the crossing to point i,
+					// so each time minus lapFrac is the crossing time.
 					if (window.virtualGate(starty, endy, startx, endx, x2, y2, x1, y1))
 					{
 						{ if (start == false) { startIndex = i; start = true; lapStartTime = (seconds - window.lapFrac); } else { end = true; lapEndTime = (seconds - window.lapFrac); } }
