@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Windows;
+using Microsoft.Win32;
 
 namespace VideoSplit
 {
@@ -32,6 +34,12 @@ namespace VideoSplit
 		public List<string> channelNames = new List<string>();
 		public int numChan, gearPos = -1, throttlePos = -1, rpmPos = -1;
 		string[] args;
+		// The loaded session: its file, its video files' stem and extension, and its laps
+		string vboFile;
+		List<string> aviFile = new List<string>();
+		List<double> aviIndex = new List<double>();
+		List<double> aviTime = new List<double>();
+		GridData fastestLap;
 
 		public MainWindow(string[] args)
 		{
@@ -44,6 +52,38 @@ namespace VideoSplit
 			graphDuration = Properties.Settings.Default.graphDuration;
 		}
 
+		// A .vbo file named at the start is loaded, and with auto load split, or every .vbo file
+		// in its folder with process all as well.
+		private void mainWindow_ContentRendered(object sender, EventArgs e)
+		{
+			if (args.Length == 0 || !File.Exists(args[0]) || !args[0].EndsWith(".vbo", StringComparison.OrdinalIgnoreCase))
+				return;
+			bool autoLoad = Properties.Settings.Default.autoLoad;
+			string[] files = new[] { args[0] };
+			if (autoLoad && Properties.Settings.Default.processAll)
+				files = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(args[0])), "*.vbo");
+			foreach (string file in files)
+			{
+				loadVbo(file);
+				if (autoLoad)
+					split();
+			}
+		}
+
+		private void openButton_Click(object sender, RoutedEventArgs e)
+		{
+			OpenFileDialog dlg = new OpenFileDialog();
+			dlg.Filter = "vbo files (*.vbo)|*.vbo|All files (*.*)|*.*";
+			dlg.DefaultExt = ".vbo";
+			if (dlg.ShowDialog() == true)
+				loadVbo(dlg.FileName);
+		}
+
+		private void splitButton_Click(object sender, RoutedEventArgs e)
+		{
+			split();
+		}
+
 		private void setupButton_Click(object sender, RoutedEventArgs e)
 		{
 			Setup setup = new Setup(this);
@@ -51,6 +91,215 @@ namespace VideoSplit
 			setup.ShowDialog();
 			// Setup only sets the settings; without this they are lost at exit.
 			Properties.Settings.Default.Save();
+		}
+
+		/// <summary>
+		/// Reads a .vbo file, finds its laps at the start/finish gate and keeps the fastest for
+		/// the split and the graph.
+		/// </summary>
+		void loadVbo(string file)
+		{
+			vboFile = file;
+			fastestLap = null;
+			lapGrid.ItemsSource = null;
+			status("Loading " + file);
+			List<double[]> rows = readVbo(file);
+			if (rows == null)
+			{
+				status("Error - no channels in " + file);
+				return;
+			}
+
+			// The gate and the video files stand in the header too.
+			startFinish = new StartFinish();
+			aviFile.Clear();
+			string section = "";
+			foreach (string header in File.ReadLines(file).Select(l => l.Trim()).TakeWhile(l => l != "[data]"))
+			{
+				if (header.StartsWith("["))
+					section = header;
+				else if (section == "[laptiming]" && header.StartsWith("Start "))
+				{
+					// Longitude and latitude of one end, then of the other, then "¬ name"
+					string[] gate = header.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+					startFinish.longm10 = double.Parse(gate[1], CultureInfo.InvariantCulture);
+					startFinish.latm10 = double.Parse(gate[2], CultureInfo.InvariantCulture);
+					startFinish.longitude = double.Parse(gate[3], CultureInfo.InvariantCulture);
+					startFinish.latitude = double.Parse(gate[4], CultureInfo.InvariantCulture);
+					startFinish.name = string.Join(" ", gate.Skip(6));
+				}
+				else if (section == "[avifile]" && header != "")
+					aviFile.Add(header);
+			}
+
+			List<double> lat = column(rows, locateParams("lat", channelNames));
+			List<double> lng = column(rows, locateParams("long", channelNames));
+			List<double> time = column(rows, locateParams("time", channelNames)).Select(toSeconds).ToList();
+			List<double> speed = column(rows, locateParams("velocity", channelNames));
+			aviIndex = column(rows, locateParams("avifileindex", channelNames));
+			aviTime = column(rows, locateParams("avitime", channelNames));
+			locateCanParams();
+			baseLat = lat.FirstOrDefault();
+			baseLong = lng.FirstOrDefault();
+			ratio = Math.Cos(baseLat / 60 * Math.PI / 180);
+			List<double> x = toX(lat), y = toY(lng);
+			if (time.Count > 1)
+				vboLogRate = Math.Round(1 / (time[1] - time[0]));
+
+			// The gate scaled as Graph scales it; each crossing is at time(i) - lapFrac.
+			double startx = (startFinish.latm10 - baseLat) * 1853.3404;
+			double starty = ((startFinish.longm10 - baseLong) * 1853.3404) * ratio;
+			double endx = (startFinish.latitude - baseLat) * 1853.3404;
+			double endy = ((startFinish.longitude - baseLong) * 1853.3404) * ratio;
+			List<int> crossings = new List<int>();
+			List<double> crossingTimes = new List<double>();
+			for (int i = 1; i < x.Count; i++)
+			{
+				if (virtualGate(starty, endy, startx, endx, x[i], y[i], x[i - 1], y[i - 1]))
+				{
+					crossings.Add(i);
+					crossingTimes.Add(time[i] - lapFrac);
+				}
+			}
+
+			List<GridData> laps = new List<GridData>();
+			for (int k = 1; k < crossings.Count; k++)
+			{
+				int top = crossings[k - 1];
+				for (int i = top; i < crossings[k]; i++)
+					if (speed[i] > speed[top])
+						top = i;
+				double lapTime = crossingTimes[k] - crossingTimes[k - 1];
+				laps.Add(new GridData(crossingTimes[k - 1], crossingTimes[k], k, lapTime, secondsToLapTime(lapTime),
+					speed[top], time[top] - crossingTimes[k - 1], crossings[k - 1], crossings[k]));
+			}
+			if (laps.Count == 0)
+			{
+				status("Error - fewer than two gate crossings, no whole lap in " + file);
+				return;
+			}
+			lapGrid.ItemsSource = laps;
+
+			fastestLap = laps.OrderBy(l => l.LapTime).First();
+			fastestLapTime = fastestLap.LapTimeString;
+			int count = fastestLap.EndIndex - fastestLap.StartIndex + 1;
+			lapSpeed = speed.GetRange(fastestLap.StartIndex, count);
+			lapThrottle = column(rows, throttlePos).GetRange(fastestLap.StartIndex, count);
+			lapGear = column(rows, gearPos).GetRange(fastestLap.StartIndex, count);
+			lapRpm = column(rows, rpmPos).GetRange(fastestLap.StartIndex, count);
+			status(laps.Count + " laps found, the fastest is lap " + fastestLap.LapNum + " in " + fastestLapTime);
+		}
+
+		/// <summary>
+		/// Backs up the session when Setup asks for it, then cuts the fastest lap out of its video.
+		/// </summary>
+		void split()
+		{
+			if (fastestLap == null || aviFile.Count < 2)
+			{
+				status("Error - nothing to split");
+				return;
+			}
+			string sourceFolder = Path.GetDirectoryName(vboFile);
+			if (Properties.Settings.Default.backupCheckBox)
+			{
+				foreach (string file in new[] { vboFile }.Concat(aviIndex.Distinct().Select(videoFile)))
+				{
+					status("Backing up " + file + " to " + backupFolder);
+					try
+					{
+						File.Copy(file, Path.Combine(backupFolder, Path.GetFileName(file)), true);
+					}
+					catch (Exception ex)
+					{
+						status("Error - " + ex.Message);
+					}
+				}
+			}
+
+			string outFolder = destinationFolder;
+			if (Properties.Settings.Default.autoLoad && Properties.Settings.Default.setDestinationToSource)
+				outFolder = sourceFolder;
+			string output = Path.Combine(outFolder, Path.GetFileNameWithoutExtension(vboFile) + "_Lap" + fastestLap.LapNum + ".mp4");
+			string video = videoFile(aviIndex[fastestLap.StartIndex]);
+			string start = toFfmpegTime(aviTime[fastestLap.StartIndex] / 1000);
+			status("Cutting lap " + fastestLap.LapNum + " from " + video + " to " + output);
+			ffMpeg2("-i \"" + video + "\" -c copy \"" + output + "\"", start, toFfmpegTime(fastestLap.LapTime));
+			status("Done " + output);
+		}
+
+		// The video file that avifileindex names: index 1 is <stem>_0001.<extension> beside the .vbo
+		string videoFile(double index)
+		{
+			return Path.Combine(Path.GetDirectoryName(vboFile), aviFile[0] + "_" + index.ToString("0000") + "." + aviFile[1]);
+		}
+
+		// hh:mm:ss.ss for ffmpeg
+		static string toFfmpegTime(double seconds)
+		{
+			return TimeSpan.FromSeconds(seconds).ToString(@"hh\:mm\:ss\.ff");
+		}
+
+		// hhmmss.ss to seconds, as Graph reads it: 123456.78 gives 45296.78
+		static double toSeconds(double utc)
+		{
+			return Math.Floor(utc / 10000) * 3600 + Math.Floor(utc / 100) % 100 * 60 + utc % 100;
+		}
+
+		// Metres from the first sample, as Graph scales the gate
+		List<double> toX(List<double> lat)
+		{
+			return lat.Select(v => (v - baseLat) * 1853.3404).ToList();
+		}
+
+		List<double> toY(List<double> lng)
+		{
+			return lng.Select(v => ((v - baseLong) * 1853.3404) * ratio).ToList();
+		}
+
+		// One channel of the data rows, 0 where the file has no such channel
+		static List<double> column(List<double[]> rows, int pos)
+		{
+			return rows.Select(row => pos < 0 ? 0 : row[pos]).ToList();
+		}
+
+		// Throttle, gear and rpm positions, found as Setup finds them
+		void locateCanParams()
+		{
+			Func<string[], int> find = names => names.Select(n => locateParams(n, channelNames)).Where(pos => pos >= 0).DefaultIfEmpty(-1).First();
+			gearPos = find(new[] { "SQ6_gear_pos", "gear" });
+			throttlePos = find(new[] { "SQ6_PPS", "throttle" });
+			rpmPos = find(new[] { "SQ6_RPM", "rpm", "revs" });
+		}
+
+		/// <summary>
+		/// Reads a .vbo file's header and its data rows; null when it has no channels.
+		/// </summary>
+		List<double[]> readVbo(string file)
+		{
+			using (StreamReader sr = new StreamReader(file))
+			{
+				readCompFileHeader(sr, channelNames);
+				if (numChan == 0)
+					return null;
+				List<double[]> rows = new List<double[]>();
+				string line;
+				while ((line = sr.ReadLine()) != null)
+				{
+					string[] values = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+					if (values.Length >= numChan)
+						rows.Add(values.Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray());
+				}
+				return rows;
+			}
+		}
+
+		// A line in statusLabel, shown before the next long step starts
+		void status(string line)
+		{
+			statusLabel.AppendText(line + "\r\n");
+			statusLabel.ScrollToEnd();
+			Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.ContextIdle);
 		}
 
 		/// <summary>
@@ -74,13 +323,13 @@ namespace VideoSplit
 					ffmpeg.WaitForExit();
 					if (ffmpeg.ExitCode != 0)
 					{
-						statusLabel.AppendText("Error - ffmpeg exited with code " + ffmpeg.ExitCode + "\r\n");
+						status("Error - ffmpeg exited with code " + ffmpeg.ExitCode);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				statusLabel.AppendText("Error - cannot start ffmpeg: " + ex.Message + "\r\n");
+				status("Error - cannot start ffmpeg: " + ex.Message);
 			}
 		}
 
