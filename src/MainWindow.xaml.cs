@@ -223,9 +223,58 @@ namespace VideoSplit
 			string output = Path.Combine(outFolder, Path.GetFileNameWithoutExtension(vboFile) + "_Lap" + fastestLap.LapNum + ".mp4");
 			string video = videoFile(aviIndex[fastestLap.StartIndex]);
 			string start = toFfmpegTime(aviTime[fastestLap.StartIndex] / 1000);
-			status("Cutting lap " + fastestLap.LapNum + " from " + video + " to " + output);
-			ffMpeg2("-i \"" + video + "\" -c copy \"" + output + "\"", start, toFfmpegTime(fastestLap.LapTime));
+			// With the promo, the lap is cut to a clip of its own, and the joined file takes the lap's name.
+			bool addPromo = Properties.Settings.Default.promoVideoCheckBox && File.Exists(promoVideoFile);
+			string clip = addPromo ? Path.ChangeExtension(output, null) + "_clip.mp4" : output;
+			if (Properties.Settings.Default.referenceLapCheckBox && File.Exists(referenceLapFile) && readReferenceLap())
+			{
+				// Graph writes its picture, which is laid over the graphDuration seconds after the lap.
+				status("Drawing the graph against " + referenceLapFile);
+				new Graph(this).ShowDialog();
+				string lapTime = fastestLap.LapTime.ToString("0.00", CultureInfo.InvariantCulture);
+				status("Cutting lap " + fastestLap.LapNum + " from " + video + " with the graph to " + clip);
+				ffMpeg2("-i \"" + video + "\" -i \"c:\\temp\\videoGraph.png\" -filter_complex \"overlay=enable='gte(t," + lapTime + ")'\"" +
+					" -async 1 -ar 48000 -video_track_timescale 12000 \"" + clip + "\"", start, toFfmpegTime(fastestLap.LapTime + graphDuration));
+			}
+			else
+			{
+				status("Cutting lap " + fastestLap.LapNum + " from " + video + " to " + clip);
+				ffMpeg2("-i \"" + video + "\" -c copy \"" + clip + "\"", start, toFfmpegTime(fastestLap.LapTime));
+			}
+			if (addPromo)
+			{
+				string list = Path.ChangeExtension(clip, ".txt");
+				File.WriteAllLines(list, new[] { clip, promoVideoFile }.Select(f => "file '" + f.Replace("'", "'\\''") + "'"));
+				status("Adding the promo " + promoVideoFile + " to " + output);
+				ffMpeg2("-f concat -safe 0 -i \"" + list + "\" -c copy \"" + output + "\"", "00:00:00.00", "00:00:00.00");
+				File.Delete(list);
+				if (File.Exists(output))
+					File.Delete(clip);
+			}
 			status("Done " + output);
+		}
+
+		/// <summary>
+		/// Reads the reference lap into the compLap lists for Graph, scaled as the loaded session.
+		/// </summary>
+		bool readReferenceLap()
+		{
+			status("Reading the reference lap " + referenceLapFile);
+			List<double[]> rows = readVbo(referenceLapFile);
+			if (rows == null)
+			{
+				status("Error - no channels in " + referenceLapFile);
+				return false;
+			}
+			locateCanParams();
+			compLapX = toX(column(rows, locateParams("lat", channelNames)));
+			compLapY = toY(column(rows, locateParams("long", channelNames)));
+			compLapUTC = column(rows, locateParams("time", channelNames));
+			compLapSpeed = column(rows, locateParams("velocity", channelNames));
+			compLapThrottle = column(rows, throttlePos);
+			compLapGear = column(rows, gearPos);
+			compLapRpm = column(rows, rpmPos);
+			return true;
 		}
 
 		// The video file that avifileindex names: index 1 is <stem>_0001.<extension> beside the .vbo
