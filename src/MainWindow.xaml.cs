@@ -312,8 +312,8 @@ namespace VideoSplit
 			return rows.Select(row => pos < 0 ? 0 : row[pos]).ToList();
 		}
 
-		// Throttle, gear and rpm positions, found as Setup finds them
-		void locateCanParams()
+		// Gear, throttle and rpm positions in channelNames: SQ6_ names first, then generic ones, else -1
+		public void locateCanParams()
 		{
 			Func<string[], int> find = names => names.Select(n => locateParams(n, channelNames)).Where(pos => pos >= 0).DefaultIfEmpty(-1).First();
 			gearPos = find(new[] { "SQ6_gear_pos", "gear" });

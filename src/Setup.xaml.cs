@@ -312,32 +312,9 @@ namespace VideoSplit
                     return;
                 }
 
-                // Positions are reset first so a value from an earlier file cannot pass the checks
-                // below when this file lacks that channel.
-                window.gearPos = -1;
-                window.throttlePos = -1;
-                window.rpmPos = -1;
-
                 // The SQ6-prefixed channel names are tried first, then generic names; rpm also
-                // falls back to "revs".
-                window.gearPos = window.locateParams("SQ6_gear_pos", window.channelNames);
-                if (window.gearPos < 0) {
-                    window.gearPos = window.locateParams("gear", window.channelNames);
-                }
-                window.throttlePos = window.locateParams("SQ6_PPS", window.channelNames);
-                if (window.throttlePos < 0)
-                {
-                    window.throttlePos = window.locateParams("throttle", window.channelNames);
-                }
-                window.rpmPos = window.locateParams("SQ6_RPM", window.channelNames);
-                if (window.rpmPos < 0)
-                {
-                    window.rpmPos = window.locateParams("rpm", window.channelNames);
-                }
-                if (window.rpmPos < 0)
-                {
-                    window.rpmPos = window.locateParams("revs", window.channelNames);
-                }
+                // falls back to "revs". A channel this file lacks gets -1.
+                window.locateCanParams();
                 // The reader is closed before any message box so the file is not held open while
                 // the user reads it.
                 sr.Close();
