@@ -161,7 +161,7 @@ namespace VideoSplit
 				speed = window.compLapSpeed[i + startIndex] / 3.6;
 				if (lastDist2 == 0)
 					lastDist2 = speed;
-				accel = (speed - lastDist2) / 0.1;
+				accel = (speed - lastDist2) / logAccel;
 				dist2 = dist2 + (speed) * (logAccel) + 0.5 * accel * logAccel * logAccel;
 				// Reference points past the driver lap's total distance are dropped, so both
 				// traces share one x range.
@@ -248,6 +248,8 @@ namespace VideoSplit
 				catch
 				{
 					MessageBox.Show($"Error - Cannot create directory c:\\temp");
+					Close();
+					return;
 				}
 			}
 			// Overwrites the same file on each run.

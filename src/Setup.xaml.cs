@@ -212,9 +212,9 @@ namespace VideoSplit
             {
                 tempPromoVideoFile = dlg.FileName;
 
-                // Files already carrying "_vb" are taken as converted and used as they are; any
+                // Files whose name ends in "_vb" are taken as converted and used as they are; any
                 // other choice is re-encoded to "<name>_vb.mp4" beside the original.
-                if (!tempPromoVideoFile.Contains("_vb"))
+                if (!Path.GetFileNameWithoutExtension(tempPromoVideoFile).EndsWith("_vb"))
                 {
                     tempPromoVideoFile = Path.ChangeExtension(tempPromoVideoFile, null);
                     tempPromoVideoFile = tempPromoVideoFile + "_vb.mp4";
