@@ -53,9 +53,9 @@ namespace VideoSplit
 			bool end = false;
 			int startIndex = 0;
 			double dist = 0;
-			double lastDist = 0;
+			double lastSpeed = 0;
 			double dist2 = 0;
-			double lastDist2 = 0;
+			double lastSpeed2 = 0;
 			double speed = 0;
 			double lapStartTime = 0;
 			double lapEndTime = 0;
@@ -126,20 +126,19 @@ namespace VideoSplit
 			speed = 0;
 			double accel = 0;
 			// Seconds per sample; for example, a 10 Hz log gives 0.1 s.
-			double logAccel = 1 / window.vboLogRate;		// Acceleration base rate from log file
+			double logInterval = 1 / window.vboLogRate;
 			List<double> lapDists = new List<double>();  // List of lap distances in meters
 			for (i = 0; i < window.lapSpeed.Count() - 1; i++)
 			{
 				// km/h to m/s, so 36 km/h becomes 10 m/s.
 				speed = window.lapSpeed[i] / 3.6;
-				// lastDist holds the previous speed. Seeding it on the first sample avoids a false
-				// jump from zero.
-				if (lastDist == 0)
-					lastDist = speed;
-				accel = ((speed - lastDist)) / logAccel;    // Accelerations from Speeds
+				// Seeding lastSpeed on the first sample avoids a false jump from zero.
+				if (lastSpeed == 0)
+					lastSpeed = speed;
+				accel = ((speed - lastSpeed)) / logInterval;    // Accelerations from Speeds
 				// For example, 10 m/s after 9 m/s at 0.1 s gives accel 10 and a step of 1.0 + 0.05
 				// = 1.05 m.
-				dist = dist + speed * logAccel + 0.5 * accel * logAccel * logAccel;       // Calculate distance from derived speeds
+				dist = dist + speed * logInterval + 0.5 * accel * logInterval * logInterval;       // Calculate distance from derived speeds
 				lapDists.Add(dist);
 				// Stationary samples still count toward the distance but are not plotted.
 				if (speed != 0)
@@ -150,7 +149,7 @@ namespace VideoSplit
 					Points5.Add(new DataPoint(dist, window.lapGear[i]));
 				if (speed != 0)
 					Points7.Add(new DataPoint(dist, window.lapRpm[i]));
-				lastDist = speed;
+				lastSpeed = speed;
 			}
 
 			int max = 0;
@@ -159,10 +158,10 @@ namespace VideoSplit
 			{
 				// Reference data is read from the first gate crossing onward.
 				speed = window.compLapSpeed[i + startIndex] / 3.6;
-				if (lastDist2 == 0)
-					lastDist2 = speed;
-				accel = (speed - lastDist2) / logAccel;
-				dist2 = dist2 + (speed) * (logAccel) + 0.5 * accel * logAccel * logAccel;
+				if (lastSpeed2 == 0)
+					lastSpeed2 = speed;
+				accel = (speed - lastSpeed2) / logInterval;
+				dist2 = dist2 + (speed) * (logInterval) + 0.5 * accel * logInterval * logInterval;
 				// Reference points past the driver lap's total distance are dropped, so both
 				// traces share one x range.
 				if (dist2 < dist)
@@ -176,7 +175,7 @@ namespace VideoSplit
 					if (speed != 0)
 						Points8.Add(new DataPoint(dist2, window.compLapRpm[i + startIndex]));
 				}
-				lastDist2 = speed;
+				lastSpeed2 = speed;
 			}
 			// The lists were replaced rather than filled in place, so each binding needs its own
 			// notification.
