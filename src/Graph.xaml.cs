@@ -44,7 +44,7 @@ namespace VideoSplit
 
 		public event PropertyChangedEventHandler PropertyChanged;
 
-		// onContentRendered - mupdates speed, throttle, gear, RPM lines and axis display/format.
+		// mainW_ContentRendered - updates speed, throttle, gear, RPM lines and axis display/format.
 		private void mainW_ContentRendered(Object sender, EventArgs e)
 		{
 			// Find the start and end of the comparison lap
@@ -76,10 +76,10 @@ namespace VideoSplit
 			{
 				// Time is read as hhmmss.ss. For example, 123456.78 gives 12*3600 + 34*60 + 56.78
 				// = 45296.78 seconds.
-				string StrTime = window.compLapUTC[i].ToString("000000.00");
-				secs = Convert.ToDouble(StrTime.Substring(4, 5));
-				mins = Convert.ToInt16(StrTime.Substring(2, 2));
-				seconds = Convert.ToInt16(StrTime.Substring(0, 2)) * 60 * 60 + mins * 60 + secs;
+				string strTime = window.compLapUTC[i].ToString("000000.00");
+				secs = Convert.ToDouble(strTime.Substring(4, 5));
+				mins = Convert.ToInt16(strTime.Substring(2, 2));
+				seconds = Convert.ToInt16(strTime.Substring(0, 2)) * 60 * 60 + mins * 60 + secs;
 				y1 = window.compLapY[i - 1];
 				x1 = window.compLapX[i - 1];
 				y2 = window.compLapY[i];
@@ -97,7 +97,7 @@ namespace VideoSplit
 					// so each time minus lapFrac is the crossing time.
 					if (window.virtualGate(starty, endy, startx, endx, x2, y2, x1, y1))
 					{
-						{ if (start == false) { startIndex = i; start = true; lapStartTime = (seconds - window.lapFrac); } else { end = true; lapEndTime = (seconds - window.lapFrac); } }
+						if (start == false) { startIndex = i; start = true; lapStartTime = seconds - window.lapFrac; } else { end = true; lapEndTime = seconds - window.lapFrac; }
 					}
 				}
 
@@ -135,7 +135,7 @@ namespace VideoSplit
 				// Seeding lastSpeed on the first sample avoids a false jump from zero.
 				if (lastSpeed == 0)
 					lastSpeed = speed;
-				accel = ((speed - lastSpeed)) / logInterval;    // Accelerations from Speeds
+				accel = (speed - lastSpeed) / logInterval;    // Accelerations from Speeds
 				// For example, 10 m/s after 9 m/s at 0.1 s gives accel 10 and a step of 1.0 + 0.05
 				// = 1.05 m.
 				dist = dist + speed * logInterval + 0.5 * accel * logInterval * logInterval;       // Calculate distance from derived speeds
@@ -152,8 +152,7 @@ namespace VideoSplit
 				lastSpeed = speed;
 			}
 
-			int max = 0;
-			max = window.compLapSpeed.Count() - startIndex - 1;
+			int max = window.compLapSpeed.Count() - startIndex - 1;
 			for (i = 0; i < max; i++)
 			{
 				// Reference data is read from the first gate crossing onward.
@@ -161,7 +160,7 @@ namespace VideoSplit
 				if (lastSpeed2 == 0)
 					lastSpeed2 = speed;
 				accel = (speed - lastSpeed2) / logInterval;
-				dist2 = dist2 + (speed) * (logInterval) + 0.5 * accel * logInterval * logInterval;
+				dist2 = dist2 + speed * logInterval + 0.5 * accel * logInterval * logInterval;
 				// Reference points past the driver lap's total distance are dropped, so both
 				// traces share one x range.
 				if (dist2 < dist)
@@ -201,8 +200,8 @@ namespace VideoSplit
 			dpiY = 96.0;
 			if (source != null)
 			{
-				dpiX = (96.0 * source.CompositionTarget.TransformToDevice.M11);
-				dpiY = (96.0 * source.CompositionTarget.TransformToDevice.M22);
+				dpiX = 96.0 * source.CompositionTarget.TransformToDevice.M11;
+				dpiY = 96.0 * source.CompositionTarget.TransformToDevice.M22;
 				if (dpiX < 96) dpiX = 96;
 				if (dpiY < 96) dpiY = 96;
 			}
@@ -226,7 +225,7 @@ namespace VideoSplit
 			this.grid4.Margin = new Thickness(0, max2, 0, 0);
 
 			// At scale 1.25 (120 dpi), the 1536-DIP layout maps to exactly 1920 pixels.
-			RenderTargetBitmap rtb = new RenderTargetBitmap((int)(1920), (int)(1080), dpiX, dpiY, System.Windows.Media.PixelFormats.Pbgra32);
+			RenderTargetBitmap rtb = new RenderTargetBitmap(1920, 1080, dpiX, dpiY, System.Windows.Media.PixelFormats.Pbgra32);
 
 			// Wait for the Dispatcher to reach ContextIdle priority - this indicates that all layout processing has finished
 			this.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.ContextIdle);
@@ -238,21 +237,21 @@ namespace VideoSplit
 			PngBitmapEncoder encoder = new PngBitmapEncoder();
 			encoder.Frames.Add(BitmapFrame.Create(rtb));
 			string folder = "c:\\temp";
-			if (!System.IO.Directory.Exists(folder))
+			if (!Directory.Exists(folder))
 			{
 				try
 				{
-					System.IO.Directory.CreateDirectory(folder);
+					Directory.CreateDirectory(folder);
 				}
 				catch
 				{
-					MessageBox.Show($"Error - Cannot create directory c:\\temp");
+					MessageBox.Show("Error - Cannot create directory c:\\temp");
 					Close();
 					return;
 				}
 			}
 			// Overwrites the same file on each run.
-			using (Stream stm = File.Create($"c:\\temp\\videoGraph.png"))
+			using (Stream stm = File.Create("c:\\temp\\videoGraph.png"))
 			{
 				encoder.Save(stm);
 			}
